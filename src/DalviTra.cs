@@ -24,7 +24,7 @@ namespace WellaBex.Launcher
         public const string Versao      = "0.065";
     }
 
-    enum Icone { Nenhum, SetaEsquerda, SetaDireita, Minimizar, Fechar, Som, Mudo, Recarregar, Jogar }
+    enum Icone { Nenhum, SetaEsquerda, SetaDireita, Minimizar, Fechar, Som, Mudo, Recarregar, Jogar, Hora }
 
     enum TipoDialogo { Aviso, Pergunta, Erro }
 

@@ -45,7 +45,7 @@ namespace WellaBex.Launcher {
 
         // aoFechar é chamado depois que o diálogo já fechou, com true se o
         // botão principal foi o escolhido.
-        public void Abrir(Control janela, TipoDialogo tipo, string titulo, string texto, string primario, string secundario, Action<bool> aoFechar) {
+        public void Abrir(Control janela, TipoDialogo tipo, string titulo, string texto, string primario, string secundario, Action<bool> aoFechar = null) {
             // Opening over an open dialog closes it first as a cancel, so its callback still runs.
             if (Visible) Fechar(false);
             this.tipo = tipo;

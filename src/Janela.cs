@@ -434,7 +434,7 @@ namespace WellaBex.Launcher
 
         private void AtualizarSom()
         {
-            som.Icone = musica.Mudo ? Icone.SomDesligado : Icone.Som;
+            som.Icone = musica.Mudo ? Icone.Mudo : Icone.Som;
             som.Invalidate();
             som.AccessibleName = musica.Mudo ? Idioma.T("launcher.som.ligar") : Idioma.T("launcher.som.desligar");
             dica.SetToolTip(som, musica.Mudo ? Idioma.T("launcher.som.ligar") : Idioma.T("launcher.som.silenciar"));

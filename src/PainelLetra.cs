@@ -361,12 +361,12 @@ namespace WellaBex.Launcher
             }
             g.Clip = limpo;
 
-            RectangleF p = Polegar();
-            if (!p.IsEmpty)
+            RectangleF pol = Polegar();
+            if (!pol.IsEmpty)
             {
                 using (GraphicsPath tr = Cores.Arredondado(trilho, 4 * u))
                 using (var ptr = new SolidBrush(Color.FromArgb(40, 255, 255, 255))) g.FillPath(ptr, tr);
-                using (GraphicsPath pl = Cores.Arredondado(p, 4 * u))
+                using (GraphicsPath pl = Cores.Arredondado(pol, 4 * u))
                 using (var pb = new SolidBrush(Cores.AzulClaro)) g.FillPath(pb, pl);
             }
         }

@@ -110,7 +110,7 @@ internal sealed class TelaInstalacao : Form, IFundo {
         alterar.Text = alterar.AccessibleName = Idioma.T("instalador.alterar");
         dica.SetToolTip(alterar, Idioma.T("instalador.alterar.dica"));
         atalho.Text = atalho.AccessibleName = Idioma.T("instalador.atalho");
-        som.Icone = musica.Mudo ? Icone.SomOff : Icone.SomOn;
+        som.Icone = musica.Mudo ? Icone.Mudo : Icone.Som;
         som.AccessibleName = musica.Mudo ? Idioma.T("launcher.som.ligar") : Idioma.T("launcher.som.desligar");
         dica.SetToolTip(som, som.AccessibleName); som.Invalidate();
         fechar.AccessibleName = Idioma.T("instalador.fechar"); dica.SetToolTip(fechar, fechar.AccessibleName);
