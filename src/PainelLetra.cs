@@ -240,6 +240,9 @@ namespace WellaBex.Launcher
             return false;
         }
 
+        // Sem isto as setas virariam navegação de foco e nunca chegariam ao OnKeyDown da janela.
+        protected override bool IsInputKey(Keys k) { return k == Keys.Up || k == Keys.Down || base.IsInputKey(k); }
+
         /// <summary>
         /// One wheel notch of 120 scrolls 66 units. Wheel up gives a positive Delta, which scrolls
         /// toward the top.
