@@ -8,7 +8,7 @@ saida=tests/WellaBexLauncher.Tests/bin/Debug/net48
 export LD_LIBRARY_PATH="$PWD/stubs${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 # The test suffix keeps the tests' registry keys apart from a real installation's.
 export SP_LAUNCHER_TESTE=1
-xvfb-run -a mono "$saida/runner/xunit.console.exe" "$saida/WellaBexLauncher.Tests.dll" -parallel none -xml "$saida/resultado.xml" || falhou=1
+xvfb-run -a mono "$saida/runner/xunit.console.exe" "$saida/WellaBexLauncher.Tests.dll" -parallel none -noshadow -xml "$saida/resultado.xml" || falhou=1
 python3 - "$saida/resultado.xml" <<'PY' || true
 import sys, xml.etree.ElementTree as ET
 a = ET.parse(sys.argv[1]).getroot().find('assembly')

@@ -43,6 +43,8 @@ namespace WellaBex.Launcher
         public void Descobrir()
         {
             string url = "https://descoberta.example/servidor.json";
+            string outra = Environment.GetEnvironmentVariable("SP_LAUNCHER_DESCOBERTA");
+            if (!string.IsNullOrEmpty(outra)) url = outra;
             try
             {
                 Dictionary<string, object> arquivo = json.Deserialize<Dictionary<string, object>>(Baixar(url, null, 8000));
