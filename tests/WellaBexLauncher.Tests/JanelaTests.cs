@@ -32,8 +32,10 @@ namespace WellaBex.Launcher.Tests {
 
         private static Progresso Ultimo(Janela j) { return Apoio.Campo<Progresso>(j, "ultimo"); }
 
-        private static void Tecla(Control c, Keys k) {
-            c.GetType().GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { new KeyEventArgs(k) });
+        private static KeyEventArgs Tecla(Control c, Keys k) {
+            var e = new KeyEventArgs(k);
+            c.GetType().GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { e });
+            return e;
         }
 
         private static string LinhaDeComando(int pid) {
@@ -48,9 +50,84 @@ namespace WellaBex.Launcher.Tests {
                 Process jogo = null;
                 Assert.True(Apoio.Esperar(() => (jogo = Process.GetProcesses().FirstOrDefault(p => LinhaDeComando(p.Id).Contains(exe + " --idioma=" + Idioma.Atual))) != null, 15000));
                 Assert.False(janela.Visible);
+                // A game that closes before its window shows brings the launcher back.
                 jogo.Kill();
-                jogo.WaitForExit(5000);
+                Assert.True(Apoio.Esperar(() => janela.Visible, 10000));
+                Assert.Equal("launcher.fechou", Ultimo(janela).ChaveTexto);
             }, comJogo: true);
+        }
+
+        [Fact]
+        public void CarrosselDaVoltaNasPontasESegueAsSetas() {
+            ComJanelaPronta((janela, srv) => {
+                var carrossel = Apoio.Campo<Carrossel>(janela, "carrossel");
+                Func<int> atual = () => Apoio.Campo<int>(carrossel, "atual");
+                carrossel.Ir(-1);
+                Assert.Equal(3, atual());
+                carrossel.Ir(1);
+                Assert.Equal(0, atual());
+                Tecla(janela, Keys.Right);
+                Assert.Equal(1, atual());
+                Tecla(janela, Keys.Left);
+                Assert.Equal(0, atual());
+            });
+        }
+
+        [Fact]
+        public void BotaoDeSomAlternaEGuardaOMudo() {
+            ComJanelaPronta((janela, srv) => {
+                var som = Apoio.Campo<BotaoAzul>(janela, "som");
+                var musica = Apoio.Campo<Musica>(janela, "musica");
+                bool antes = musica.Mudo;
+                try {
+                    som.PerformClick();
+                    Assert.Equal(!antes, musica.Mudo);
+                    Assert.Equal(musica.Mudo ? Icone.Mudo : Icone.Som, som.Icone);
+                    using (var nova = new Musica()) Assert.Equal(!antes, nova.Mudo);
+                } finally { if (musica.Mudo != antes) som.PerformClick(); }
+            });
+        }
+
+        // Mono 6.8 finds xdg-open for a URL but then gives up without running it (Win32Exception
+        // "Cannot find the specified file"), so no browser can be reached here.
+        [Fact(Skip = "Mono 6.8's Process.Start(url) never runs xdg-open")]
+        public void LinkDoSiteAbreOSiteNoNavegador() {
+            string pasta = Apoio.PastaTemp(), recebido = Path.Combine(pasta, "url");
+            string navegador = Path.Combine(pasta, "navegador.sh");
+            File.WriteAllText(navegador, "#!/bin/sh\necho \"$1\" > \"" + recebido + "\"\n");
+            Process.Start("chmod", "+x \"" + navegador + "\"").WaitForExit();
+            Environment.SetEnvironmentVariable("BROWSER", navegador);
+            try {
+                ComJanelaPronta((janela, srv) => {
+                    var site = Apoio.Campo<LinkLabel>(janela, "site");
+                    typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(site, new object[] { new LinkLabelLinkClickedEventArgs(site.Links[0]) });
+                    Assert.True(Apoio.Esperar(() => File.Exists(recebido) && new FileInfo(recebido).Length > 0, 15000), "the browser was not called");
+                    Assert.Equal(srv.Url, File.ReadAllText(recebido).Trim());
+                });
+            } finally { Environment.SetEnvironmentVariable("BROWSER", null); Directory.Delete(pasta, true); }
+        }
+
+        [Fact]
+        public void FecharBaixandoPerguntaAntesEEscMinimiza() {
+            ComJanelaPronta((janela, srv) => {
+                // Esc minimises (Mono under Xvfb has no window manager to show it): it is taken, and
+                // the window stays.
+                Assert.True(Tecla(janela, Keys.Escape).Handled);
+                Assert.False(janela.IsDisposed);
+
+                typeof(Janela).GetMethod("Mostrar", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(janela, new object[] { new Progresso { Etapa = Etapa.Baixando, Fracao = 0.4 } });
+                var dialogo = Apoio.Campo<Dialogo>(janela, "dialogo");
+                janela.Close();
+                Assert.False(janela.IsDisposed);
+                Assert.True(dialogo.Aberto);
+                dialogo.Tecla(Keys.Escape);
+                Assert.False(janela.IsDisposed);
+                janela.Close();
+                dialogo.Tecla(Keys.Enter);
+                Assert.True(Apoio.Esperar(() => janela.IsDisposed || !janela.Visible, 5000));
+            });
         }
     }
 }
