@@ -6,7 +6,13 @@ using WellaBex.Launcher;
 using Xunit;
 
 namespace WellaBex.Launcher.Tests {
-    public class AtualizadorTests {
+    public class AtualizadorTests : IDisposable {
+        private readonly List<string> pastas = new List<string>();
+
+        private string Pasta() { string p = Apoio.PastaTemp(); pastas.Add(p); return p; }
+
+        public void Dispose() { foreach (string p in pastas) Directory.Delete(p, true); }
+
         private static Atualizador Novo(string pasta, List<Progresso> avisos) {
             var at = new Atualizador(pasta, p => { lock (avisos) avisos.Add(p); });
             at.Descobrir();
@@ -19,7 +25,7 @@ namespace WellaBex.Launcher.Tests {
         public void PastaNovaBaixaTudoEASegundaVezNada() {
             using (var srv = new ServidorTeste()) {
                 string[] publicados = { srv.Publicar("WellaBex.exe", 5000), srv.Publicar("dados.spk", 3 << 20), srv.Publicar("mapas.spk", 700000) };
-                string pasta = Apoio.PastaTemp();
+                string pasta = Pasta();
                 var avisos = new List<Progresso>();
                 var at = Novo(pasta, avisos);
                 Assert.Equal(srv.Url, at.Site);
@@ -34,7 +40,6 @@ namespace WellaBex.Launcher.Tests {
                 Assert.Equal(3, antes);
                 Assert.False(Novo(pasta, avisos).Atualizar());
                 Assert.Equal(antes, srv.Pedidos().Count(l => l.StartsWith("GET /arquivos/")));
-                Directory.Delete(pasta, true);
             }
         }
 
@@ -43,13 +48,12 @@ namespace WellaBex.Launcher.Tests {
             using (var srv = new ServidorTeste()) {
                 srv.Publicar("WellaBex.exe", 4000);
                 string spk = srv.Publicar("dados.spk", 1 << 20);
-                string pasta = Apoio.PastaTemp();
+                string pasta = Pasta();
                 Directory.CreateDirectory(Path.Combine(pasta, "jogo"));
                 File.WriteAllBytes(Path.Combine(pasta, "jogo", "dados.spk.novo"), File.ReadAllBytes(spk).Take(300000).ToArray());
                 Novo(pasta, new List<Progresso>()).Atualizar();
                 Assert.Contains("GET /arquivos/1.0/dados.spk bytes=300000-", srv.Pedidos());
                 Assert.Equal(File.ReadAllBytes(spk), File.ReadAllBytes(Path.Combine(pasta, "jogo", "dados.spk")));
-                Directory.Delete(pasta, true);
             }
         }
 
@@ -60,7 +64,7 @@ namespace WellaBex.Launcher.Tests {
                 string spk = srv.Publicar("dados.spk", 200000);
                 var avisos = new List<Progresso>();
                 // The file changes after the manifest has published its CRC, so no download matches.
-                var at = new Atualizador(Apoio.PastaTemp(), p => {
+                var at = new Atualizador(Pasta(), p => {
                     avisos.Add(p);
                     if (p.ChaveTexto == "launcher.at.verificando_arquivos" && avisos.Count(a => a.ChaveTexto == p.ChaveTexto) == 1)
                         File.AppendAllText(spk, "x");
@@ -82,7 +86,7 @@ namespace WellaBex.Launcher.Tests {
                 srv.Publicar("WellaBex.exe", 4000);
                 srv.Publicar("dados.spk", 1000);
                 File.WriteAllText(Path.Combine(srv.Pasta, "estado"), estado + "\n");
-                var at = Novo(Apoio.PastaTemp(), new List<Progresso>());
+                var at = Novo(Pasta(), new List<Progresso>());
                 Assert.Equal(etapa, Falha(at).Etapa);
                 Assert.True(at.JogoInstalado);
             }
@@ -91,7 +95,7 @@ namespace WellaBex.Launcher.Tests {
         [Fact]
         public void ServidorForaDoArSemRedeENadaPublicado() {
             using (var srv = new ServidorTeste(null)) {
-                var at = Novo(Apoio.PastaTemp(), new List<Progresso>());
+                var at = Novo(Pasta(), new List<Progresso>());
                 var vazio = Falha(at);
                 Assert.Equal("launcher.at.nao_publicado", vazio.Chave);
                 Assert.Equal(Etapa.Manutencao, vazio.Etapa);
@@ -111,7 +115,7 @@ namespace WellaBex.Launcher.Tests {
             using (var srv = new ServidorTeste()) {
                 File.WriteAllText(Path.Combine(srv.Pasta, "novidades-pt.json"), "{\"noticias\":[{\"titulo\":\"Olá\"}]}");
                 File.WriteAllText(Path.Combine(srv.Pasta, "novidades-en.json"), "{\"noticias\":[{\"titulo\":\"Hello\"}]}");
-                var at = Novo(Apoio.PastaTemp(), new List<Progresso>());
+                var at = Novo(Pasta(), new List<Progresso>());
                 Assert.Contains("Hello", at.Novidades("en"));
                 Assert.Contains("Olá", at.Novidades("es"));
             }
