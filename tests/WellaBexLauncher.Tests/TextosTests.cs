@@ -46,6 +46,9 @@ namespace WellaBex.Launcher.Tests {
                 Assert.Contains("English", abas);
                 Assert.Contains("Português", abas);
                 Assert.Contains("Open the forbidden file", Linhas(painel));
+                // The arrow keys must reach the window's key handler, which scrolls the lyrics.
+                var entrada = typeof(PainelLetra).GetMethod("IsInputKey", BindingFlags.NonPublic | BindingFlags.Instance);
+                Assert.True((bool)entrada.Invoke(painel, new object[] { Keys.Down }));
                 painel.Controls.OfType<BotaoAzul>().First(b => b.Text == "Português").PerformClick();
                 Assert.Contains("Abra o arquivo proibido", Linhas(painel));
 
