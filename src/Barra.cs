@@ -32,12 +32,7 @@ namespace WellaBex.Launcher {
         protected override void OnVisibleChanged(EventArgs e) { Animar(); base.OnVisibleChanged(e); }
 
         protected override void OnPaintBackground(PaintEventArgs e) {
-            var f = Parent as IFundo;
-            if (f == null) { base.OnPaintBackground(e); return; }
-            var st = e.Graphics.Save();
-            e.Graphics.TranslateTransform(-Left, -Top);
-            f.PintarFundo(e.Graphics, Bounds);
-            e.Graphics.Restore(st);
+            if (!FundoDoPai.Pintar(this, e.Graphics)) base.OnPaintBackground(e);
         }
 
         protected override void OnPaint(PaintEventArgs e) {
@@ -45,21 +40,22 @@ namespace WellaBex.Launcher {
             g.SmoothingMode = SmoothingMode.AntiAlias;
             var trilho = new RectangleF(0, 0, Width - 1, Height - 1);
             float raio = trilho.Height / 2;
-            using (var p = Cores.Arredondado(trilho, raio))
-            using (var b = new SolidBrush(Color.FromArgb(160, 10, 14, 28)))
-            using (var pen = new Pen(Cores.Moldura)) { g.FillPath(b, p); g.DrawPath(pen, p); }
             RectangleF cheio;
             if (fracao < 0) {
                 float w = trilho.Width * 0.3f;
                 cheio = new RectangleF(trilho.X + (trilho.Width + w) * posicao - w, trilho.Y, w, trilho.Height);
             } else cheio = new RectangleF(trilho.X, trilho.Y, trilho.Width * (float)Math.Min(1, fracao), trilho.Height);
-            if (cheio.Width <= 0) return;
-            var clip = g.Clip;
-            using (var p = Cores.Arredondado(trilho, raio)) g.SetClip(p, CombineMode.Intersect);
-            using (var p = Cores.Arredondado(cheio, raio))
-            using (var b = new LinearGradientBrush(new RectangleF(0, 0, Math.Max(1, Width), Math.Max(1, Height)), Cores.Azul, Cores.AzulClaro, LinearGradientMode.Horizontal))
-                g.FillPath(b, p);
-            g.Clip = clip;
+            using (var p = Cores.Arredondado(trilho, raio)) {
+                using (var b = new SolidBrush(Color.FromArgb(160, 10, 14, 28)))
+                using (var pen = new Pen(Cores.Moldura)) { g.FillPath(b, p); g.DrawPath(pen, p); }
+                if (cheio.Width <= 0) return;
+                var clip = g.Clip;
+                g.SetClip(p, CombineMode.Intersect);
+                using (var pc = Cores.Arredondado(cheio, raio))
+                using (var b = new LinearGradientBrush(new RectangleF(0, 0, Math.Max(1, Width), Math.Max(1, Height)), Cores.Azul, Cores.AzulClaro, LinearGradientMode.Horizontal))
+                    g.FillPath(b, pc);
+                g.Clip = clip;
+            }
         }
 
         protected override void Dispose(bool d) { if (d) anima.Dispose(); base.Dispose(d); }

@@ -67,12 +67,7 @@ namespace WellaBex.Launcher {
         protected override void OnTextChanged(EventArgs e) { Invalidate(); base.OnTextChanged(e); }
 
         protected override void OnPaintBackground(PaintEventArgs e) {
-            var f = Parent as IFundo;
-            if (f == null) { base.OnPaintBackground(e); return; }
-            var st = e.Graphics.Save();
-            e.Graphics.TranslateTransform(-Left, -Top);
-            f.PintarFundo(e.Graphics, Bounds);
-            e.Graphics.Restore(st);
+            if (!FundoDoPai.Pintar(this, e.Graphics)) base.OnPaintBackground(e);
         }
 
         protected override void OnPaint(PaintEventArgs e) {
@@ -114,7 +109,7 @@ namespace WellaBex.Launcher {
                 using (var p = Cores.Arredondado(RectangleF.Inflate(r, -3 * s, -3 * s), Math.Max(0, raio - 3 * s)))
                 using (var pen = new Pen(Cores.Amarelo, 2 * s)) g.DrawPath(pen, p);
 
-            Color cor = ligado ? (Sobre && !principal ? Color.White : ForeColor) : Cores.Suave;
+            Color cor = ligado ? ForeColor : Cores.Suave;
             float lado = (float)Math.Round(Height * (Redondo ? 0.42f : 0.36f));
             bool temMarca = ocupado || icone != Icone.Nenhum;
             float largImg = Imagem != null ? lado * Imagem.Width / Math.Max(1, Imagem.Height) : 0;

@@ -35,16 +35,7 @@ namespace WellaBex.Launcher {
         protected override void OnLostFocus(EventArgs e) { Invalidate(); base.OnLostFocus(e); }
 
         protected override void OnPaintBackground(PaintEventArgs e) {
-            // Without a parent that paints its own background, the button falls back to the normal
-            // background.
-            var f = Parent as IFundo;
-            if (f == null) { base.OnPaintBackground(e); return; }
-            var st = e.Graphics.Save();
-            // Bounds are in the parent's coordinates; the shift makes the parent paint its
-            // background exactly under this button.
-            e.Graphics.TranslateTransform(-Left, -Top);
-            f.PintarFundo(e.Graphics, Bounds);
-            e.Graphics.Restore(st);
+            if (!FundoDoPai.Pintar(this, e.Graphics)) base.OnPaintBackground(e);
         }
 
         protected override void OnPaint(PaintEventArgs e) {

@@ -43,16 +43,7 @@ namespace WellaBex.Launcher
 
         protected override void OnPaintBackground(PaintEventArgs e)
         {
-            IFundo f = Parent as IFundo;
-            // A parent without IFundo gets the normal background instead.
-            if (f == null) { base.OnPaintBackground(e); return; }
-            GraphicsState st = e.Graphics.Save();
-            // Bounds is in parent coordinates, so shifting by -Left,-Top lines the parent's
-            // background up with this control. Save and Restore keep the shift from moving the box
-            // and text drawn after it.
-            e.Graphics.TranslateTransform(-Left, -Top);
-            f.PintarFundo(e.Graphics, Bounds);
-            e.Graphics.Restore(st);
+            if (!FundoDoPai.Pintar(this, e.Graphics)) base.OnPaintBackground(e);
         }
 
         protected override void OnPaint(PaintEventArgs e)

@@ -26,7 +26,7 @@ namespace WellaBex.Launcher.Tests {
             var pronto = new ManualResetEvent(false);
             processo.OutputDataReceived += (s, e) => { if (e.Data == null) return; lock (Log) Log.Add(e.Data); pronto.Set(); };
             processo.BeginOutputReadLine();
-            Assert(pronto.WaitOne(20000), "the server stand-in did not start");
+            if (!pronto.WaitOne(20000)) throw new InvalidOperationException("the server stand-in did not start");
             Environment.SetEnvironmentVariable("SP_LAUNCHER_DESCOBERTA", Url + "/servidor.json");
         }
 
@@ -49,8 +49,6 @@ namespace WellaBex.Launcher.Tests {
             Environment.SetEnvironmentVariable("SP_LAUNCHER_DESCOBERTA", null);
             try { Directory.Delete(Pasta, true); } catch (IOException) { }
         }
-
-        private static void Assert(bool ok, string msg) { if (!ok) throw new InvalidOperationException(msg); }
     }
 
     internal static class Apoio {
