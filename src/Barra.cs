@@ -32,7 +32,12 @@ namespace WellaBex.Launcher {
         protected override void OnVisibleChanged(EventArgs e) { Animar(); base.OnVisibleChanged(e); }
 
         protected override void OnPaintBackground(PaintEventArgs e) {
-            if (!FundoDoPai.Pintar(this, e.Graphics)) base.OnPaintBackground(e);
+            var f = Parent as IFundo;
+            if (f == null) { base.OnPaintBackground(e); return; }
+            var st = e.Graphics.Save();
+            e.Graphics.TranslateTransform(-Left, -Top);
+            f.PintarFundo(e.Graphics, Bounds);
+            e.Graphics.Restore(st);
         }
 
         protected override void OnPaint(PaintEventArgs e) {

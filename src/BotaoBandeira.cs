@@ -35,7 +35,16 @@ namespace WellaBex.Launcher {
         protected override void OnLostFocus(EventArgs e) { Invalidate(); base.OnLostFocus(e); }
 
         protected override void OnPaintBackground(PaintEventArgs e) {
-            if (!FundoDoPai.Pintar(this, e.Graphics)) base.OnPaintBackground(e);
+            // Without a parent that paints its own background, the button falls back to the normal
+            // background.
+            var f = Parent as IFundo;
+            if (f == null) { base.OnPaintBackground(e); return; }
+            var st = e.Graphics.Save();
+            // Bounds are in the parent's coordinates; the shift makes the parent paint its
+            // background exactly under this button.
+            e.Graphics.TranslateTransform(-Left, -Top);
+            f.PintarFundo(e.Graphics, Bounds);
+            e.Graphics.Restore(st);
         }
 
         protected override void OnPaint(PaintEventArgs e) {

@@ -43,7 +43,16 @@ namespace WellaBex.Launcher
 
         protected override void OnPaintBackground(PaintEventArgs e)
         {
-            if (!FundoDoPai.Pintar(this, e.Graphics)) base.OnPaintBackground(e);
+            IFundo f = Parent as IFundo;
+            // A parent without IFundo gets the normal background instead.
+            if (f == null) { base.OnPaintBackground(e); return; }
+            GraphicsState st = e.Graphics.Save();
+            // Bounds is in parent coordinates, so shifting by -Left,-Top lines the parent's
+            // background up with this control. Save and Restore keep the shift from moving the box
+            // and text drawn after it.
+            e.Graphics.TranslateTransform(-Left, -Top);
+            f.PintarFundo(e.Graphics, Bounds);
+            e.Graphics.Restore(st);
         }
 
         protected override void OnPaint(PaintEventArgs e)

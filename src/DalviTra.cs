@@ -40,24 +40,4 @@ namespace WellaBex.Launcher
     {
         void PintarFundo(Graphics g, Rectangle area);
     }
-
-    static class FundoDoPai
-    {
-        /// <summary>
-        /// Paints, under the control, the background of a parent that implements IFundo. Bounds are
-        /// in the parent's coordinates, so shifting by -Left,-Top lines that background up with the
-        /// control; Save and Restore keep the shift from moving what is drawn after it. False when
-        /// the parent paints no background of its own, so the caller falls back to the normal one.
-        /// </summary>
-        public static bool Pintar(Control c, Graphics g)
-        {
-            IFundo f = c.Parent as IFundo;
-            if (f == null) return false;
-            GraphicsState st = g.Save();
-            g.TranslateTransform(-c.Left, -c.Top);
-            f.PintarFundo(g, c.Bounds);
-            g.Restore(st);
-            return true;
-        }
-    }
 }

@@ -88,26 +88,6 @@ namespace WellaBex.Launcher.Tests {
             });
         }
 
-        // Mono 6.8 finds xdg-open for a URL but then gives up without running it (Win32Exception
-        // "Cannot find the specified file"), so no browser can be reached here.
-        [Fact(Skip = "Mono 6.8's Process.Start(url) never runs xdg-open")]
-        public void LinkDoSiteAbreOSiteNoNavegador() {
-            string pasta = Apoio.PastaTemp(), recebido = Path.Combine(pasta, "url");
-            string navegador = Path.Combine(pasta, "navegador.sh");
-            File.WriteAllText(navegador, "#!/bin/sh\necho \"$1\" > \"" + recebido + "\"\n");
-            Process.Start("chmod", "+x \"" + navegador + "\"").WaitForExit();
-            Environment.SetEnvironmentVariable("BROWSER", navegador);
-            try {
-                ComJanelaPronta((janela, srv) => {
-                    var site = Apoio.Campo<LinkLabel>(janela, "site");
-                    typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)
-                        .Invoke(site, new object[] { new LinkLabelLinkClickedEventArgs(site.Links[0]) });
-                    Assert.True(Apoio.Esperar(() => File.Exists(recebido) && new FileInfo(recebido).Length > 0, 15000), "the browser was not called");
-                    Assert.Equal(srv.Url, File.ReadAllText(recebido).Trim());
-                });
-            } finally { Environment.SetEnvironmentVariable("BROWSER", null); Directory.Delete(pasta, true); }
-        }
-
         [Fact]
         public void FecharBaixandoPerguntaAntesEEscMinimiza() {
             ComJanelaPronta((janela, srv) => {
