@@ -59,7 +59,7 @@ namespace WellaBex.Launcher {
                 using (var pc = Cores.Arredondado(cheio, raio))
                 using (var b = new LinearGradientBrush(new RectangleF(0, 0, Math.Max(1, Width), Math.Max(1, Height)), Cores.Azul, Cores.AzulClaro, LinearGradientMode.Horizontal))
                     g.FillPath(b, pc);
-                g.Clip = clip;
+                g.Clip = clip; clip.Dispose();
             }
         }
 

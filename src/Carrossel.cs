@@ -144,7 +144,7 @@ namespace WellaBex.Launcher
         {
             // The caller's clip is restored so that painting into another surface leaves it
             // unchanged.
-            Region salvo = g.Clip; g.SetClip(area); Pintar(g); g.Clip = salvo;
+            Region salvo = g.Clip; g.SetClip(area); Pintar(g); g.Clip = salvo; salvo.Dispose();
         }
 
         private void Pintar(Graphics g)
@@ -172,7 +172,7 @@ namespace WellaBex.Launcher
                 // client area. The clip is then restored for the bar and dots.
                 g.SetClip(ClientRectangle, CombineMode.Intersect);
                 Cobrir(g, imagens[atual], alvo, mistura);
-                g.Clip = clip;
+                g.Clip = clip; clip.Dispose();
                 // The caption bar covers the bottom third. The brush rectangle is one pixel larger
                 // at each end so the gradient's edge rows stay within its start and end colours.
                 Rectangle barra = new Rectangle(0, Height * 2 / 3, Width, Height - Height * 2 / 3);

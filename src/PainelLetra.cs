@@ -176,8 +176,13 @@ namespace WellaBex.Launcher
             cartao = new RectangleF(180 * u, 72 * u, 640 * u, 480 * u);
 
             var fonteAba = Tipo.F("Segoe UI Semibold", 13f * u, GraphicsUnit.Pixel, FontStyle.Regular);
-            abaEn.Font = fonteAba; abaPt.Font = fonteAba;
-            fechar.Font = Tipo.F("Segoe UI Black", 15f * u, GraphicsUnit.Pixel, FontStyle.Regular);
+            Font velhaAba = abaEn.Font;
+            // An equal font is dropped; a replaced one is disposed unless it is the inherited one.
+            if (fonteAba.Equals(velhaAba)) fonteAba.Dispose();
+            else { abaEn.Font = fonteAba; abaPt.Font = fonteAba; if (velhaAba != Font) velhaAba.Dispose(); }
+            Font fonteFechar = Tipo.F("Segoe UI Black", 15f * u, GraphicsUnit.Pixel, FontStyle.Regular), velhaFechar = fechar.Font;
+            if (fonteFechar.Equals(velhaFechar)) fonteFechar.Dispose();
+            else { fechar.Font = fonteFechar; if (velhaFechar != Font) velhaFechar.Dispose(); }
             if (Traducao != null)
                 abaEn.SetBounds((int)(cartao.X + cartao.Width / 2 - 156 * u), (int)(cartao.Y + 64 * u), (int)(150 * u), (int)(40 * u));
             else // sem tradução a aba do inglês fica sozinha, bem no meio do cartão
@@ -362,7 +367,7 @@ namespace WellaBex.Launcher
                         TextRenderer.DrawText(g, l.Texto, l.Refrao ? refrao : corpo, box, l.Refrao ? Color.White : Cores.Texto, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
                 }
             }
-            g.Clip = limpo;
+            g.Clip = limpo; limpo.Dispose();
 
             RectangleF pol = Polegar();
             if (!pol.IsEmpty)

@@ -79,9 +79,9 @@ internal sealed class TelaInstalacao : Form, IFundo {
         Idioma.Mudou += delegate { AplicarTextos(); };
         MouseDown += delegate(object s, MouseEventArgs e) {
             // Sends WM_NCLBUTTONDOWN with HTCAPTION (0xA1, 2) so Windows drags the borderless
-            // window as if its title bar were pressed. Only the top 64 px strip starts a drag, so
-            // clicks lower down still reach the form.
-            if (e.Button == MouseButtons.Left && e.Y < (int)(64 * 1)) { ReleaseCapture(); SendMessage(Handle, 0xA1, 2, 0); }
+            // window as if its title bar were pressed. Only the top 64 px strip (at 96 dpi, scaled
+            // like Pintar) starts a drag, so clicks lower down still reach the form.
+            if (e.Button == MouseButtons.Left && e.Y < (int)(64 * primario.Width / 168f)) { ReleaseCapture(); SendMessage(Handle, 0xA1, 2, 0); }
         };
         if (modo == ModoTela.Desinstalar) {
             alterar.Visible = false; atalho.Visible = false; primario.Icone = Icone.Nenhum;
@@ -208,7 +208,9 @@ internal sealed class TelaInstalacao : Form, IFundo {
         primario.Visible = !executando; secundario.Visible = planeamento || (passo == 2 && modo == ModoTela.Instalar);
         primario.Icone = passo == 2 && modo == ModoTela.Instalar ? Icone.Jogar : Icone.Nenhum;
         // Tela final do desinstalar herdada da final do instalar: o "Fechar" ficava no secundário.
-        if (passo == 2 && modo == ModoTela.Desinstalar) primario.SetBounds(568, 408, 168, 48);
+        // The 96-dpi bounds are scaled by the same factor as Pintar's, so the DPI-scaled button
+        // keeps its size.
+        if (passo == 2 && modo == ModoTela.Desinstalar) { float e = primario.Width / 168f; primario.SetBounds((int)Math.Round(568 * e), (int)Math.Round(408 * e), (int)Math.Round(168 * e), (int)Math.Round(48 * e)); }
         // Reutilizado para desinstalar, a janela dispensa as escolhas do instalar: fica só
         // o essencial — imagem, barra do que retira, cartão final; língua permanece.
         bool reutilizado = modo == ModoTela.Desinstalar && pastaRemover != null;
@@ -333,7 +335,7 @@ internal sealed class TelaInstalacao : Form, IFundo {
     /// Child controls call this to paint the form behind themselves. Only the background layers are
     /// drawn, clipped to their area, and the previous clip is restored afterwards.
     /// </summary>
-    public void PintarFundo(Graphics g, Rectangle area) { Region r = g.Clip; g.SetClip(area); Pintar(g, true); g.Clip = r; }
+    public void PintarFundo(Graphics g, Rectangle area) { Region r = g.Clip; g.SetClip(area); Pintar(g, true); g.Clip = r; r.Dispose(); }
 
     void Pintar(Graphics g, bool soFundo) {
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;

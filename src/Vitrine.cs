@@ -40,11 +40,12 @@ namespace WellaBex.Launcher
             using (var img = new Bitmap(margemE + celW * estados.Length, margemT + celH * linhas.Length))
             using (var g = Graphics.FromImage(img))
             using (var rotulo = Tipo.F("Segoe UI", 10f * esc, GraphicsUnit.Pixel, FontStyle.Regular))
+            using (var titulo = Tipo.F("Segoe UI Semibold", 13f * esc, GraphicsUnit.Pixel, FontStyle.Regular))
             using (var fundo = new Fundo())
             {
                 g.Clear(Color.FromArgb(14, 18, 34));
                 for (int e = 0; e < estados.Length; e++)
-                    TextRenderer.DrawText(g, estados[e], Tipo.F("Segoe UI Semibold", 13f * esc, GraphicsUnit.Pixel, FontStyle.Regular),
+                    TextRenderer.DrawText(g, estados[e], titulo,
                         new Point(margemE + e * celW + 8, (int)(10f * esc)), Cores.Amarelo);
                 for (int l = 0; l < linhas.Length; l++)
                 {
@@ -56,7 +57,7 @@ namespace WellaBex.Launcher
                     fundo.Size = new Size(celW, celH);
                     fundo.CreateControl();
                     b.CreateControl();
-                    TextRenderer.DrawText(g, linhas[l].Nome, Tipo.F("Segoe UI Semibold", 13f * esc, GraphicsUnit.Pixel, FontStyle.Regular),
+                    TextRenderer.DrawText(g, linhas[l].Nome, titulo,
                         new Point(8, margemT + l * celH + celH / 2 - (int)(10f * esc)), Cores.Texto);
                     for (int e = 0; e < estados.Length; e++)
                     {
@@ -87,7 +88,10 @@ namespace WellaBex.Launcher
                         // restored here because the same button object is reused.
                         if (e == 5) b.Text = "Abrir Jogo";
                     }
-                    fundo.Controls.Remove(b);
+                    // A font of the button's own is disposed with it; the inherited one stays.
+                    Font propria = b.Font != fundo.Font ? b.Font : null;
+                    fundo.Controls.Remove(b); b.Dispose();
+                    if (propria != null) propria.Dispose();
                 }
                 img.Save(arquivo, ImageFormat.Png);
             }

@@ -49,6 +49,20 @@ namespace WellaBex.Launcher.Tests {
             Directory.Delete(capturas, true);
         }
 
+        // Windows scales the form by 1.5 at 144 dpi; the final card keeps the button at that scale.
+        [Fact]
+        public void CartaoFinalDoDesinstalarGuardaAEscalaDaTela() {
+            string pasta = Apoio.PastaTemp();
+            using (var tela = new TelaInstalacao(ModoTela.Desinstalar, pasta)) {
+                tela.Scale(new System.Drawing.SizeF(1.5f, 1.5f));
+                tela.Show();
+                Assert.True(Apoio.Esperar(() => Apoio.Campo<int>(tela, "passo") == 2));
+                Assert.Equal(new System.Drawing.Rectangle(852, 612, 252, 72), Apoio.Campo<BotaoAzul>(tela, "primario").Bounds);
+            }
+            Apoio.SoltarIdioma();
+            Assert.False(Directory.Exists(pasta));
+        }
+
         [Fact]
         public void RemoverDevolveOQueNaoConseguiuApagar() {
             string pasta = Apoio.PastaTemp(), preso = Path.Combine(pasta, "preso");
