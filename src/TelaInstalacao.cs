@@ -208,9 +208,9 @@ internal sealed class TelaInstalacao : Form, IFundo {
         primario.Visible = !executando; secundario.Visible = planeamento || (passo == 2 && modo == ModoTela.Instalar);
         primario.Icone = passo == 2 && modo == ModoTela.Instalar ? Icone.Jogar : Icone.Nenhum;
         // Tela final do desinstalar herdada da final do instalar: o "Fechar" ficava no secundário.
-        // The 96-dpi bounds are scaled by the same factor as Pintar's, so the DPI-scaled button
+        // The 96-dpi position is scaled by the same factor as Pintar's, and the DPI-scaled button
         // keeps its size.
-        if (passo == 2 && modo == ModoTela.Desinstalar) { float e = primario.Width / 168f; primario.SetBounds((int)Math.Round(568 * e), (int)Math.Round(408 * e), (int)Math.Round(168 * e), (int)Math.Round(48 * e)); }
+        if (passo == 2 && modo == ModoTela.Desinstalar) { float e = primario.Width / 168f; primario.Location = new Point((int)Math.Round(568 * e), (int)Math.Round(408 * e)); }
         // Reutilizado para desinstalar, a janela dispensa as escolhas do instalar: fica só
         // o essencial — imagem, barra do que retira, cartão final; língua permanece.
         bool reutilizado = modo == ModoTela.Desinstalar && pastaRemover != null;
