@@ -89,8 +89,8 @@ namespace WellaBex.Launcher
                 if (!nome.EndsWith(".spk", StringComparison.OrdinalIgnoreCase) && nome != NomeExeJogo) continue;
                 uint crc = uint.Parse((string)par.Value, NumberStyles.HexNumber);
                 Avisar(Etapa.Verificando, "launcher.at.verificando_arquivos", nome, (double)verificados++ / files.Count);
-                uint? feito = CrcLocal(Path.Combine(PastaJogo, nome));
-                if (feito != crc) faltam.Add(new KeyValuePair<string, uint>(nome, crc));
+                uint? noDisco = CrcLocal(Path.Combine(PastaJogo, nome));
+                if (noDisco != crc) faltam.Add(new KeyValuePair<string, uint>(nome, crc));
             }
             bool primeira = !JogoInstalado;
 

@@ -114,8 +114,8 @@ namespace WellaBex.Launcher {
             // 1 with text 25 px high: 251 px.
             float h = m + 40 * u + 12 * u + 28 * u + 10 * u + s.Height + 24 * u + 48 * u + m;
             // The card starts 14u low and rises to centre as t reaches 1.
-            float ritmo = (1f - t) * 14 * u; // a casca entra subindo
-            cartao = new RectangleF((Width - w) / 2, (Height - h) / 2 + ritmo, w, h);
+            float subida = (1f - t) * 14 * u; // a casca entra subindo
+            cartao = new RectangleF((Width - w) / 2, (Height - h) / 2 + subida, w, h);
             Font bt = Tipo.F("Segoe UI Semibold", 14 * u), velha = primario.Font;
             // An equal font is dropped; a replaced one is disposed unless it is the inherited one.
             if (bt.Equals(velha)) bt.Dispose();

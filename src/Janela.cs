@@ -832,11 +832,11 @@ namespace WellaBex.Launcher
         {
             // Guards the Enter key, which reaches AcceptButton even while JOGAR is disabled.
             if (!jogar.Enabled) return;
-            string proibido = Path.Combine(at.PastaJogo, "WellaBex.exe");
+            string exeJogo = Path.Combine(at.PastaJogo, Atualizador.NomeExeJogo);
             Process proc;
             try
             {
-                proc = Process.Start(new ProcessStartInfo(proibido, "--idioma=" + Idioma.Atual)
+                proc = Process.Start(new ProcessStartInfo(exeJogo, "--idioma=" + Idioma.Atual)
                 { WorkingDirectory = at.PastaJogo, UseShellExecute = false });
             }
             catch (Exception e)

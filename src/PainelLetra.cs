@@ -15,7 +15,7 @@ namespace WellaBex.Launcher
     internal sealed class PainelLetra : Control, IFundo
     {
         private readonly BotaoAzul abaEn = new BotaoAzul { Text = "English", Raio = 10, Principal = true };
-        private readonly BotaoAzul abaPt = new BotaoAzul { Raio = 10, Discreto = true };
+        private readonly BotaoAzul abaTraducao = new BotaoAzul { Raio = 10, Discreto = true };
         private readonly BotaoAzul fechar = new BotaoAzul { Raio = 12, Principal = true };
         /// <summary>
         /// Y is the line's offset from the top of the content, not the screen; Alt is its height.
@@ -57,8 +57,8 @@ namespace WellaBex.Launcher
             atual = en;
             fechar.Click += delegate { Fechar(); };
             abaEn.Click += delegate { Aba(true); };
-            abaPt.Click += delegate { Aba(false); };
-            Controls.AddRange(new Control[] { abaEn, abaPt, fechar });
+            abaTraducao.Click += delegate { Aba(false); };
+            Controls.AddRange(new Control[] { abaEn, abaTraducao, fechar });
         }
 
         private void Carregar()
@@ -97,9 +97,9 @@ namespace WellaBex.Launcher
         {
             AccessibleName = Idioma.T("launcher.letra.painel");
             abaEn.AccessibleName = Idioma.T("launcher.letra.original");
-            abaPt.Text = Idioma.Atual == "en" ? "" : Idioma.Nome(Idioma.Atual);
-            abaPt.AccessibleName = Idioma.T("launcher.letra.traducao");
-            abaPt.Visible = Traducao != null;
+            abaTraducao.Text = Idioma.Atual == "en" ? "" : Idioma.Nome(Idioma.Atual);
+            abaTraducao.AccessibleName = Idioma.T("launcher.letra.traducao");
+            abaTraducao.Visible = Traducao != null;
             fechar.Text = Idioma.T("launcher.fechar");
             fechar.AccessibleName = Idioma.T("launcher.letra.fechar");
             // Only while the panel is open: the same tab is reopened in the new language, falling
@@ -155,8 +155,8 @@ namespace WellaBex.Launcher
             // Switching tabs always goes back to the top.
             rolagem = 0f;
             abaEn.Principal = ingles; abaEn.Discreto = !ingles;
-            abaPt.Principal = !ingles; abaPt.Discreto = ingles;
-            abaEn.Invalidate(); abaPt.Invalidate();
+            abaTraducao.Principal = !ingles; abaTraducao.Discreto = ingles;
+            abaEn.Invalidate(); abaTraducao.Invalidate();
             Organizar();
             Invalidate();
         }
@@ -179,7 +179,7 @@ namespace WellaBex.Launcher
             Font velhaAba = abaEn.Font;
             // An equal font is dropped; a replaced one is disposed unless it is the inherited one.
             if (fonteAba.Equals(velhaAba)) fonteAba.Dispose();
-            else { abaEn.Font = fonteAba; abaPt.Font = fonteAba; if (velhaAba != Font) velhaAba.Dispose(); }
+            else { abaEn.Font = fonteAba; abaTraducao.Font = fonteAba; if (velhaAba != Font) velhaAba.Dispose(); }
             Font fonteFechar = Tipo.F("Segoe UI Black", 15f * u, GraphicsUnit.Pixel, FontStyle.Regular), velhaFechar = fechar.Font;
             if (fonteFechar.Equals(velhaFechar)) fonteFechar.Dispose();
             else { fechar.Font = fonteFechar; if (velhaFechar != Font) velhaFechar.Dispose(); }
@@ -187,7 +187,7 @@ namespace WellaBex.Launcher
                 abaEn.SetBounds((int)(cartao.X + cartao.Width / 2 - 156 * u), (int)(cartao.Y + 64 * u), (int)(150 * u), (int)(40 * u));
             else // sem tradução a aba do inglês fica sozinha, bem no meio do cartão
                 abaEn.SetBounds((int)(cartao.X + cartao.Width / 2 - 75 * u), (int)(cartao.Y + 64 * u), (int)(150 * u), (int)(40 * u));
-            abaPt.SetBounds((int)(cartao.X + cartao.Width / 2 + 6 * u), (int)(cartao.Y + 64 * u), (int)(150 * u), (int)(40 * u));
+            abaTraducao.SetBounds((int)(cartao.X + cartao.Width / 2 + 6 * u), (int)(cartao.Y + 64 * u), (int)(150 * u), (int)(40 * u));
             fechar.SetBounds((int)(cartao.X + cartao.Width / 2 - 88 * u), (int)(cartao.Bottom - 20 * u - 48 * u), (int)(176 * u), (int)(48 * u));
 
             // The text area is the card minus side padding, the tab row at the top, the close

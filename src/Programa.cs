@@ -59,11 +59,11 @@ namespace WellaBex.Launcher {
             // The choice argument is required. The saves flag is optional and stays 0 when it is
             // absent or not an integer.
             if (fd >= 0 && args.Length > fd + 1) {
-                int saves = 0;
-                if (args.Length > fd + 2) int.TryParse(args[fd + 2], out saves);
+                int pid = 0;
+                if (args.Length > fd + 2) int.TryParse(args[fd + 2], out pid);
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-                Application.Run(new TelaInstalacao(ModoTela.Desinstalar, args[fd + 1], saves));
+                Application.Run(new TelaInstalacao(ModoTela.Desinstalar, args[fd + 1], pid));
                 return;
             }
             //   --desinstalar | SP_LAUNCHER_TELA=desinstalar -> tela de desinstalacao
@@ -121,11 +121,11 @@ namespace WellaBex.Launcher {
                     }
                     // Apaga o .velho em segundo plano, tentando de novo enquanto estiver preso.
                     var limpar = new Thread(() => {
-                        string esquema = Application.ExecutablePath + ".velho";
+                        string velho = Application.ExecutablePath + ".velho";
                         // At most 20 attempts. Only failed deletes sleep 500 ms, so the loop gives
                         // up after about 10 seconds.
-                        for (int t = 0; t < 20 && File.Exists(esquema); t++) {
-                            try { File.Delete(esquema); } catch (Exception) { Thread.Sleep(500); }
+                        for (int t = 0; t < 20 && File.Exists(velho); t++) {
+                            try { File.Delete(velho); } catch (Exception) { Thread.Sleep(500); }
                         }
                     }) { IsBackground = true };
                     limpar.Start();

@@ -169,11 +169,11 @@ internal sealed class TelaInstalacao : Form, IFundo {
         if (!string.IsNullOrEmpty(print)) {
             // An unparsable or missing SP_LAUNCHER_PASSO leaves 0, so the window is captured at
             // step 0.
-            int queraPasso; int.TryParse(Environment.GetEnvironmentVariable("SP_LAUNCHER_PASSO") ?? "0", out queraPasso);
+            int passoPedido; int.TryParse(Environment.GetEnvironmentVariable("SP_LAUNCHER_PASSO") ?? "0", out passoPedido);
             // The bar and status text are given fixed values so the step-1 screenshot has
             // something to show.
-            if (queraPasso >= 1) { passo = 1; estadoTexto = Idioma.T(modo == ModoTela.Instalar ? "instalador.passo.atalhos" : "desinstalar.removendo"); barra.Fracao = 0.6; MostrarPasso(); }
-            if (queraPasso >= 2) { passo = 2; MostrarPasso(); }
+            if (passoPedido >= 1) { passo = 1; estadoTexto = Idioma.T(modo == ModoTela.Instalar ? "instalador.passo.atalhos" : "desinstalar.removendo"); barra.Fracao = 0.6; MostrarPasso(); }
+            if (passoPedido >= 2) { passo = 2; MostrarPasso(); }
             var t = new System.Windows.Forms.Timer { Interval = 900 };
             t.Tick += delegate {
                 t.Stop(); Activate();
