@@ -32,7 +32,7 @@ namespace WellaBex.Launcher
             this.avisar = avisar;
             Site = "https://portal-jogo.example";
             VersaoInstalada = LerRegistro("VersaoJogo") ?? "";
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | (SecurityProtocolType)12288; // Tls12 | Tls13
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
         }
 
         public bool JogoInstalado
@@ -205,7 +205,7 @@ namespace WellaBex.Launcher
         {
             HttpWebRequest r = (HttpWebRequest)WebRequest.Create(url);
             pedidoAtual = r;
-            r.UserAgent = "DalviTra/0.065";
+            r.UserAgent = "DalviTra/" + Config.Versao;
             r.Timeout = tempo;
             r.ReadWriteTimeout = 30000;
             r.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;

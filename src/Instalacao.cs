@@ -98,7 +98,7 @@ namespace WellaBex.Launcher {
             using (RegistryKey k = Registry.CurrentUser.CreateSubKey(ChaveDesinstalar)) {
                 k.SetValue("DisplayName", "Shadows Pokémon");
                 k.SetValue("DisplayIcon", "\"" + alvo + "\",0");
-                k.SetValue("DisplayVersion", "0.065");
+                k.SetValue("DisplayVersion", Config.Versao);
                 k.SetValue("Publisher", "Shadows Pokémon");
                 k.SetValue("InstallLocation", pasta);
                 // Windows runs this to uninstall, so the installed exe must accept --desinstalar.

@@ -57,7 +57,7 @@ namespace WellaBex.Launcher
         private readonly List<BotaoBandeira> bandeiras = new List<BotaoBandeira>();
         private readonly BotaoAzul som = new BotaoAzul { Redondo = true };
         private readonly ToolTip dica = new ToolTip { InitialDelay = 400, ReshowDelay = 100, AutoPopDelay = 6000 };
-        private readonly Label nomeMusica = new Label { Text = "♪ Forbidden File", TextAlign = ContentAlignment.MiddleRight };
+        private readonly Label nomeMusica = new Label { Text = "♪ " + Musica.Nome, TextAlign = ContentAlignment.MiddleRight };
         private readonly Musica musica = new Musica();
         private readonly BotaoAzul letra = new BotaoAzul { Discreto = true, Raio = 10 };
         private readonly PainelLetra painelLetra = new PainelLetra();
@@ -184,9 +184,9 @@ namespace WellaBex.Launcher
             site.SetBounds(24, 568, 200, 40);
             site.TextAlign = ContentAlignment.MiddleLeft;
             site.LinkBehavior = LinkBehavior.HoverUnderline;
-            site.LinkColor = Color.FromArgb(96, 165, 250);
+            site.LinkColor = Cores.AzulClaro;
             site.ActiveLinkColor = Cores.Amarelo;
-            site.VisitedLinkColor = Color.FromArgb(96, 165, 250);
+            site.VisitedLinkColor = Cores.AzulClaro;
             site.LinkClicked += (a, b) => { if (at.Site.StartsWith("http")) Process.Start(at.Site); };
             discord.Imagem = Recurso("discord.png");
             discord.SetBounds(232, 568, 160, 40);
@@ -255,7 +255,7 @@ namespace WellaBex.Launcher
             novidades.AccessibleName = Idioma.T("launcher.novidades.acc");
             carrossel.TrocarLegendas(
                 Idioma.T("launcher.carrossel.boas_vindas"),
-                Idioma.T("launcher.carrossel.tema", "musica", "Forbidden File"),
+                Idioma.T("launcher.carrossel.tema", "musica", Musica.Nome),
                 Idioma.T("launcher.carrossel.mundo"),
                 Idioma.T("launcher.carrossel.capture"));
             dica.SetToolTip(jogar, Idioma.T("launcher.dica.jogar"));
@@ -264,7 +264,7 @@ namespace WellaBex.Launcher
             dica.SetToolTip(fechar, Idioma.T("launcher.dica.fechar"));
             dica.SetToolTip(carrossel.Anterior, Idioma.T("launcher.dica.anterior"));
             dica.SetToolTip(carrossel.Proxima, Idioma.T("launcher.dica.proxima"));
-            dica.SetToolTip(letra, Idioma.T("launcher.dica.letra", "musica", "Forbidden File"));
+            dica.SetToolTip(letra, Idioma.T("launcher.dica.letra", "musica", Musica.Nome));
             dica.SetToolTip(site, Idioma.T("launcher.dica.site"));
             dica.SetToolTip(discord, Idioma.T("launcher.discord"));
             dica.SetToolTip(instagram, "Instagram");
@@ -440,7 +440,7 @@ namespace WellaBex.Launcher
             dica.SetToolTip(som, musica.Mudo ? Idioma.T("launcher.som.ligar") : Idioma.T("launcher.som.silenciar"));
             nomeMusica.ForeColor = musica.Mudo ? SuaveApagado : Cores.Suave;
             nomeMusica.AccessibleName = Idioma.T(musica.Mudo ? "launcher.musica.acc_mudo" : "launcher.musica.acc",
-                "musica", "Forbidden File");
+                "musica", Musica.Nome);
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)
@@ -744,7 +744,7 @@ namespace WellaBex.Launcher
         {
             versao.Text = (at.VersaoInstalada != "" ? Idioma.T("launcher.versao_jogo", "versao", at.VersaoInstalada)
                     : Idioma.T("launcher.nao_instalado")) + "   ·   "
-                + Idioma.T("launcher.versao_launcher", "versao", "0.065");
+                + Idioma.T("launcher.versao_launcher", "versao", Config.Versao);
         }
 
         private void CarregarNovidades()

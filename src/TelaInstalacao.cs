@@ -192,9 +192,9 @@ internal sealed class TelaInstalacao : Form, IFundo {
             string escolhida = d.SelectedPath;
             // Pasta vazia ou já com o jogo: usa-a direto. Pasta errada/grande: cria uma "WellaBex" dentro.
             bool vazia = Directory.GetFileSystemEntries(escolhida).Length == 0;
-            bool jaECa = File.Exists(Path.Combine(escolhida, "WellaBexLauncher.exe"));
-            // Example: choosing "D:\Jogos" that already holds files gives "D:\Jogos\Shadows
-            // Pokemon". An empty folder, or one already containing the launcher, is used as is.
+            bool jaECa = File.Exists(Path.Combine(escolhida, Instalacao.NomeExe));
+            // Example: choosing "D:\Jogos" that already holds files gives "D:\Jogos\WellaBex". An
+            // empty folder, or one already containing the launcher, is used as is.
             pasta = vazia || jaECa ? escolhida : Path.Combine(escolhida, "WellaBex");
             Invalidate();
         }
@@ -225,7 +225,7 @@ internal sealed class TelaInstalacao : Form, IFundo {
             if (modo == ModoTela.Instalar) try {
                 // Launches the installed launcher with "--reiniciado". A failure to start is
                 // ignored, and the installer closes either way.
-                Process.Start(new ProcessStartInfo(Path.Combine(pasta, "WellaBexLauncher.exe"), "--reiniciado") { UseShellExecute = false, WorkingDirectory = pasta });
+                Process.Start(new ProcessStartInfo(Path.Combine(pasta, Instalacao.NomeExe), "--reiniciado") { UseShellExecute = false, WorkingDirectory = pasta });
             } catch (Exception) { }
             Close(); return;
         }
@@ -260,7 +260,7 @@ internal sealed class TelaInstalacao : Form, IFundo {
         // The trailing backslash keeps a folder like "C:\Jogo" from matching a game running in
         // "C:\Jogo2\...".
         string alvo = Path.GetFullPath(pasta).TrimEnd('\\') + "\\";
-        foreach (Process p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension("WellaBex.exe"))) {
+        foreach (Process p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Atualizador.NomeExeJogo))) {
             try { if (p.MainModule.FileName.StartsWith(alvo, StringComparison.OrdinalIgnoreCase)) return true; }
             catch (Exception) { return true; } // sem acesso ao módulo: trata como aberto, por segurança
         }

@@ -43,7 +43,7 @@ namespace WellaBex.Launcher
             using (var titulo = Tipo.F("Segoe UI Semibold", 13f * esc, GraphicsUnit.Pixel, FontStyle.Regular))
             using (var fundo = new Fundo())
             {
-                g.Clear(Color.FromArgb(14, 18, 34));
+                g.Clear(Cores.Fundo);
                 for (int e = 0; e < estados.Length; e++)
                     TextRenderer.DrawText(g, estados[e], titulo,
                         new Point(margemE + e * celW + 8, (int)(10f * esc)), Cores.Amarelo);
@@ -114,7 +114,7 @@ namespace WellaBex.Launcher
             public Fundo() { DoubleBuffered = true; BackColor = Cores.Fundo; }
             public void PintarFundo(Graphics g, Rectangle area)
             {
-                using (var c = new SolidBrush(Color.FromArgb(14, 18, 34))) g.FillRectangle(c, area);
+                using (var c = new SolidBrush(Cores.Fundo)) g.FillRectangle(c, area);
             }
         }
     }
