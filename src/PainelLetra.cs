@@ -360,7 +360,7 @@ namespace WellaBex.Launcher
                     // Lines wholly above or below the area are skipped; lines that are only partly
                     // visible are drawn and cut by the clip.
                     if (y + l.Alt < area.Y || y > area.Bottom) continue;
-                    var box = new Rectangle((int)(area.X + (l.Refrao && !l.Titulo ? 14 * u : (l.Refrao ? 14 * u : 0))), (int)y, (int)area.Width, (int)l.Alt);
+                    var box = new Rectangle((int)(area.X + (l.Refrao ? 14 * u : 0)), (int)y, (int)area.Width, (int)l.Alt);
                     if (l.Titulo)
                         TextRenderer.DrawText(g, l.Texto.ToUpper(), rotulo, box, l.Refrao ? Cores.Amarelo : Cores.Suave, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
                     else

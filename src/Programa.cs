@@ -38,7 +38,7 @@ namespace WellaBex.Launcher {
 
         [STAThread]
         private static void Main(string[] args) {
-            // VITRINE INTERNA: SP_LAUNCHER_VITRINE=<pasta>, na escala de SP_LAUNCHER_ESCALA (1-3).
+            // VITRINE INTERNA: SP_LAUNCHER_VITRINE=<arquivo.png>, na escala de SP_LAUNCHER_ESCALA (1-3).
             string vitrine = Environment.GetEnvironmentVariable("SP_LAUNCHER_VITRINE");
             if (!string.IsNullOrEmpty(vitrine)) {
                 float vEscala;
@@ -54,10 +54,10 @@ namespace WellaBex.Launcher {
                 return;
             }
             // Modos sem mutex/janela do launcher:
-            //   --desinstalar-final escolha [removerSaves] -> tela de desinstalacao com a escolha feita
+            //   --desinstalar-final pasta [pid] -> tela de desinstalacao que espera o pid e remove a pasta
             int fd = Array.IndexOf(args, "--desinstalar-final");
-            // The choice argument is required. The saves flag is optional and stays 0 when it is
-            // absent or not an integer.
+            // The folder argument is required. The pid is optional and stays 0 when it is absent
+            // or not an integer.
             if (fd >= 0 && args.Length > fd + 1) {
                 int pid = 0;
                 if (args.Length > fd + 2) int.TryParse(args[fd + 2], out pid);

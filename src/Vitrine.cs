@@ -39,7 +39,6 @@ namespace WellaBex.Launcher
             int margemE = (int)(150f * esc), margemT = (int)(40f * esc);
             using (var img = new Bitmap(margemE + celW * estados.Length, margemT + celH * linhas.Length))
             using (var g = Graphics.FromImage(img))
-            using (var rotulo = Tipo.F("Segoe UI", 10f * esc, GraphicsUnit.Pixel, FontStyle.Regular))
             using (var titulo = Tipo.F("Segoe UI Semibold", 13f * esc, GraphicsUnit.Pixel, FontStyle.Regular))
             using (var fundo = new Fundo())
             {
