@@ -116,10 +116,8 @@ namespace WellaBex.Launcher {
             // The card starts 14u low and rises to centre as t reaches 1.
             float subida = (1f - t) * 14 * u; // a casca entra subindo
             cartao = new RectangleF((Width - w) / 2, (Height - h) / 2 + subida, w, h);
-            Font bt = Tipo.F("Segoe UI Semibold", 14 * u), velha = primario.Font;
-            // An equal font is dropped; a replaced one is disposed unless it is the inherited one.
-            if (bt.Equals(velha)) bt.Dispose();
-            else { primario.Font = bt; secundario.Font = bt; if (velha != Font) velha.Dispose(); }
+            Font bt = Tipo.F("Segoe UI Semibold", 14 * u);
+            Tipo.Trocar(bt, Font, primario, secundario);
             int bh = (int)(48 * u), by = (int)(cartao.Bottom - m - 48 * u);
             if (secundario.Visible) {
                 // Two buttons split the inner width less a 12u gap: at u = 1, (480 - 64 - 12) / 2

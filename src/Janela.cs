@@ -720,9 +720,7 @@ namespace WellaBex.Launcher
             jogar.Icone = jogar.Enabled ? Icone.Jogar : Icone.Hora;
             // Longer labels (over 12 characters) use a smaller font, scaled by the same factor
             // applied to the window in OnLoad.
-            Font velha = jogar.Font, nova = new Font(velha.FontFamily, (jogar.Text.Length > 12 ? 13 : 16) * BotaoAzul.Escala, velha.Style);
-            // An equal font is dropped, and a replaced one is disposed.
-            if (nova.Equals(velha)) nova.Dispose(); else { jogar.Font = nova; velha.Dispose(); }
+            Tipo.Trocar(new Font(jogar.Font.FontFamily, (jogar.Text.Length > 12 ? 13 : 16) * BotaoAzul.Escala, jogar.Font.Style), Font, jogar);
             jogar.AccessibleDescription = jogar.Enabled ? "" : Idioma.T("launcher.aguarde", "texto", p.TextoAtual);
             // Ao ficar pronto depois de ocupado, o JOGAR pulsa.
             if (p.Etapa == Etapa.Pronto && antes) jogar.Pulsar();

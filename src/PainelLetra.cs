@@ -176,13 +176,8 @@ namespace WellaBex.Launcher
             cartao = new RectangleF(180 * u, 72 * u, 640 * u, 480 * u);
 
             var fonteAba = Tipo.F("Segoe UI Semibold", 13f * u, GraphicsUnit.Pixel, FontStyle.Regular);
-            Font velhaAba = abaEn.Font;
-            // An equal font is dropped; a replaced one is disposed unless it is the inherited one.
-            if (fonteAba.Equals(velhaAba)) fonteAba.Dispose();
-            else { abaEn.Font = fonteAba; abaTraducao.Font = fonteAba; if (velhaAba != Font) velhaAba.Dispose(); }
-            Font fonteFechar = Tipo.F("Segoe UI Black", 15f * u, GraphicsUnit.Pixel, FontStyle.Regular), velhaFechar = fechar.Font;
-            if (fonteFechar.Equals(velhaFechar)) fonteFechar.Dispose();
-            else { fechar.Font = fonteFechar; if (velhaFechar != Font) velhaFechar.Dispose(); }
+            Tipo.Trocar(fonteAba, Font, abaEn, abaTraducao);
+            Tipo.Trocar(Tipo.F("Segoe UI Black", 15f * u, GraphicsUnit.Pixel, FontStyle.Regular), Font, fechar);
             if (Traducao != null)
                 abaEn.SetBounds((int)(cartao.X + cartao.Width / 2 - 156 * u), (int)(cartao.Y + 64 * u), (int)(150 * u), (int)(40 * u));
             else // sem tradução a aba do inglês fica sozinha, bem no meio do cartão

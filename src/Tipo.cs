@@ -5,6 +5,7 @@ using System.Drawing.Text;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Windows.Forms;
 
 namespace WellaBex.Launcher {
     // Fontes embutidas do jogo; sem elas (ou com SP_LAUNCHER_SEGOE=1) usa o Segoe UI.
@@ -87,6 +88,17 @@ namespace WellaBex.Launcher {
                 try { return new Font(fam, tamanho, estilo, unidade); } catch (Exception) {}
             }
             return new Font(segoe, tamanho, estilo, unidade);
+        }
+
+        /// <summary>
+        /// Gives the controls the new font. A font equal to the first control's is disposed
+        /// instead; a replaced one is disposed unless it is the inherited one.
+        /// </summary>
+        public static void Trocar(Font nova, Font herdada, params Control[] controles) {
+            Font velha = controles[0].Font;
+            if (nova.Equals(velha)) { nova.Dispose(); return; }
+            foreach (Control c in controles) c.Font = nova;
+            if (velha != herdada) velha.Dispose();
         }
 
         /// <summary>
